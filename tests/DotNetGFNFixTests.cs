@@ -29,4 +29,17 @@ public class DotNetGFNFixTests
         Assert.DoesNotContain("Downloading", second);
         Assert.Equal(6, Regex.Matches(second, "is already installed. Skipping...").Count);
     }
+
+    [Fact]
+    public void AFailedDownloadAndInstallAreReportedNotTakenForDone()
+    {
+        string dir = Programs.TempDir();
+        File.CreateSymbolicLink(Path.Combine(dir, @"I:\Apps\SalsaNOW\SilentApps\Powershell\pwsh.exe"), Programs.Stubs("pwsh"));
+        var env = new Dictionary<string, string> { ["HOME"] = dir, ["XDG_DATA_HOME"] = dir, ["TMPDIR"] = Path.Combine(dir, "missing") };
+
+        string output = Programs.Run("DotNetGFNFix", dir, "", env);
+        Assert.Contains("Download failed", output);
+        Assert.Contains("Installing .NET 5.0 failed", output);
+        Assert.DoesNotContain("All done!", output);
+    }
 }

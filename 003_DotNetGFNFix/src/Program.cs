@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace DotNetGFNFix
 {
@@ -10,6 +11,8 @@ namespace DotNetGFNFix
 		{
 			string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "dotnet");
 			string scriptPath = Path.Combine(Path.GetTempPath(), "dotnet-install.ps1");
+			string downloadPath = scriptPath + ".download";
+			bool failed = false;
 
 			// Download install script only once
 			if (!File.Exists(scriptPath))
@@ -18,7 +21,7 @@ namespace DotNetGFNFix
 				ProcessStartInfo downloadInfo = new ProcessStartInfo
 				{
 					FileName = "I:\\Apps\\SalsaNOW\\SilentApps\\Powershell\\pwsh.exe",
-					Arguments = "-Command \"Invoke-WebRequest -Uri https://dot.net/v1/dotnet-install.ps1 -OutFile '" + scriptPath + "'\"",
+					Arguments = "-Command \"Invoke-WebRequest -Uri https://dot.net/v1/dotnet-install.ps1 -OutFile '" + downloadPath + "'\"",
 					UseShellExecute = false,
 					RedirectStandardOutput = true,
 					RedirectStandardError = true,
@@ -29,7 +32,18 @@ namespace DotNetGFNFix
 				{
 					downloadProcess.StartInfo = downloadInfo;
 					downloadProcess.Start();
+					Task<string> downloadError = downloadProcess.StandardError.ReadToEndAsync();
+					downloadProcess.StandardOutput.ReadToEnd();
 					downloadProcess.WaitForExit();
+
+					if (downloadProcess.ExitCode == 0)
+					{
+						File.Move(downloadPath, scriptPath, true);
+					}
+					else
+					{
+						Console.WriteLine($"Download failed (exit code {downloadProcess.ExitCode}): {downloadError.Result.Trim()}");
+					}
 				}
 			}
 
@@ -61,10 +75,22 @@ namespace DotNetGFNFix
 				{
 					process.StartInfo = processInfo;
 					process.Start();
+					Task<string> error = process.StandardError.ReadToEndAsync();
 					process.StandardOutput.ReadToEnd();
-					process.StandardError.ReadToEnd();
 					process.WaitForExit();
+
+					if (process.ExitCode != 0)
+					{
+						failed = true;
+						Console.WriteLine($"Installing .NET {version} failed (exit code {process.ExitCode}): {error.Result.Trim()}");
+					}
 				}
+			}
+
+			if (failed)
+			{
+				Console.WriteLine("Some .NET versions were not installed.");
+				Environment.Exit(1);
 			}
 
 			Console.WriteLine("All done!");
